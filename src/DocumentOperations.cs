@@ -10,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using IndexAction = ElleLix.Search.Client.Models.IndexAction;
 
 namespace ElleLix.Search.Client
 {
@@ -214,7 +215,7 @@ namespace ElleLix.Search.Client
                 return analyzedTokens;
             }
 
-            var analyzeResponse = await SearchClient.Client.AnalyzeAsync(analyze => analyze.Index(SearchClient.IndexName).Analyzer(analyzerName).Text(inputString));
+            var analyzeResponse = await SearchClient.Client.Indices.AnalyzeAsync(analyze => analyze.Index(SearchClient.IndexName).Analyzer(analyzerName).Text(inputString));
 
             foreach (AnalyzeToken analyzeToken in analyzeResponse.Tokens)
             {
@@ -251,7 +252,7 @@ namespace ElleLix.Search.Client
                 }
 
                 var highlights = new List<string>();
-                foreach (var highlight in hit.Highlights)
+                foreach (var highlight in hit.Highlight)
                 {
                     var hitName = highlight.Key;
                     // A key repeated within one hit would be replaced by the empty highlights list
@@ -262,7 +263,7 @@ namespace ElleLix.Search.Client
                     }
                     else
                     {
-                        hitHighlights.Add(highlight.Key, highlight.Value.Highlights.ToList());
+                        hitHighlights.Add(highlight.Key, highlight.Value.ToList());
                     }
                 }
 
@@ -321,7 +322,6 @@ namespace ElleLix.Search.Client
                                    f => f.QueryString(qs => qs.Query(documentType).Fields(field => field.Field("type.raw"))))))
                            .StoredFields(t => t.Fields("id"))
                            .Index(SearchClient.IndexName)
-                           .AllTypes()
                            .Size(MaxDocumentsToDelete);
 
                 var searchResult = await SearchClient.Client.SearchAsync<ExpandoObject>(searchRequest);
@@ -364,8 +364,7 @@ namespace ElleLix.Search.Client
             SearchDescriptor<ExpandoObject> searchQuery =
                    new SearchDescriptor<ExpandoObject>().Query(iq => iq.QueryString(qs => qs.Query(documentId).Fields(field => field.Field("id"))))
                        .StoredFields(t => t.Fields("id"))
-                       .Index(SearchClient.IndexName)
-                       .AllTypes();
+                       .Index(SearchClient.IndexName);
             var count = SearchClient.Client.Search<ExpandoObject>(searchQuery).Hits.Count();
 
             return count == 1;
@@ -377,9 +376,7 @@ namespace ElleLix.Search.Client
         private Document GetDocumentById(string documentId)
         {
             Document documentDetails = null;
-            // Looks up the document under the type "document" only, unlike the other lookups here,
-            // which search all types.
-            GetRequest getRequest = new GetRequest(SearchClient.IndexName, "document", documentId);
+            GetRequest getRequest = new GetRequest(SearchClient.IndexName, documentId);
             var getReponse = SearchClient.Client.Get<ExpandoObject>(getRequest);
             var sourceResult = getReponse.Source;
 
@@ -428,7 +425,7 @@ namespace ElleLix.Search.Client
 
         private async Task BulkIndexAsync(DocumentIndexResponse documentIndexResponse, BulkRequest bulkRequest)
         {
-            IBulkResponse response = null;
+            BulkResponse response = null;
             if (bulkRequest.Operations.Count > 0)
             {
                 response = await SearchClient.Client.BulkAsync(bulkRequest);
@@ -440,7 +437,7 @@ namespace ElleLix.Search.Client
                     documentIndexResponse.Success = !response.Errors;
                 }
 
-                foreach (IBulkResponseItem item in response.Items)
+                foreach (BulkResponseItemBase item in response.Items)
                 {
                     documentIndexResponse.Results.Add(new IndexResult(item.Id, item.IsValid, item.Error == null ? string.Empty : item.Error.Reason, item.IsValid ? HttpStatusCode.OK : HttpStatusCode.InternalServerError));
                 }

@@ -58,8 +58,8 @@ namespace ElleLix.Search.Client
             // The descriptor callbacks read this.index, so it must be set before CreateIndex runs.
             // A shared instance that creates two indexes at once can map one index with the
             // other's fields.
-            var response = SearchClient.Client.CreateIndex(index.Name, PrepareIndex);
-            indexResponse.StatusCode = response.ApiCall.HttpStatusCode.Value;
+            var response = SearchClient.Client.Indices.Create(index.Name, PrepareIndex);
+            indexResponse.StatusCode = (HttpStatusCode)response.ApiCall.HttpStatusCode.Value;
             indexResponse.Success = response.ApiCall.Success;
 
             if (indexResponse.StatusCode == HttpStatusCode.OK)
@@ -91,10 +91,9 @@ namespace ElleLix.Search.Client
             arg.Mappings(TagIndexMapping);
             return arg;
         }
-        private MappingsDescriptor TagIndexMapping(MappingsDescriptor arg)
+        private ITypeMapping TagIndexMapping(MappingsDescriptor arg)
         {
-            arg.Map(this.index.TypeName, td => td.Properties(GetPropertiesDescriptor));
-            return arg;
+            return arg.Map(td => td.Properties(GetPropertiesDescriptor));
         }
         /// <summary>
         /// Searchable and facetable fields get the custom analyzer and a keyword subfield.
@@ -206,8 +205,8 @@ namespace ElleLix.Search.Client
             }
             IndexOperationResponse deleteIndexResponse = new IndexOperationResponse();
             DeleteIndexRequest deleteRequest = new DeleteIndexRequest(Indices.Index(indexName));
-            var response = SearchClient.Client.DeleteIndex(deleteRequest);
-            deleteIndexResponse.StatusCode = response.ApiCall.HttpStatusCode.Value;
+            var response = SearchClient.Client.Indices.Delete(deleteRequest);
+            deleteIndexResponse.StatusCode = (HttpStatusCode)response.ApiCall.HttpStatusCode.Value;
             deleteIndexResponse.Success = response.ApiCall.Success;
             SearchClientLogger.LogInformation($"'{indexName}' Index is deleted successfully.");
             return Task.FromResult(deleteIndexResponse);
@@ -224,13 +223,13 @@ namespace ElleLix.Search.Client
             IndexExistsResponse indexExistsResponse = new IndexExistsResponse();
             Indices indice = Indices.Index(indexName);
 
-            var response = SearchClient.Client.IndexExists(indice);
+            var response = SearchClient.Client.Indices.Exists(indice);
             indexExistsResponse.Exists = response.Exists;
             indexExistsResponse.Success = response.ApiCall.Success;
             if (indexExistsResponse.Success == false)
             {
                 // A null status code means no HTTP response arrived, and this is reported as 500.
-                indexExistsResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
+                indexExistsResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
                 indexExistsResponse.ErrorDescription = SearchClientHelper.GetErrorMessage(response.OriginalException);
             }
 
@@ -257,12 +256,12 @@ namespace ElleLix.Search.Client
 
             // The caller's cancellation token is not passed on, so this request cannot be
             // cancelled.
-            var getResponse = await SearchClient.Client.GetIndexAsync(indice, null, default(CancellationToken));
+            var getResponse = await SearchClient.Client.Indices.GetAsync(indice, null, default(CancellationToken));
 
 
             if (getResponse.ApiCall.Success)
             {
-                var properties = getResponse.Indices[indexName].Mappings.SelectMany(t => t.Value.Properties).ToList().Select(v => v.Value).ToList();
+                var properties = getResponse.Indices[indexName].Mappings.Properties.Select(v => v.Value).ToList();
 
                 List<Models.Field> indexFields = new List<Models.Field>();
                 ScoringProfile scoringProfileModel = new ScoringProfile();
@@ -314,7 +313,7 @@ namespace ElleLix.Search.Client
                 SearchClientLogger.LogError($"Error in retrieving index information. Error:{getResponse.ServerError.Error}:");
             }
             // Read on failure too. This throws if no HTTP response came back.
-            indexDefinitionResponse.StatusCode = getResponse.ApiCall.HttpStatusCode.Value;
+            indexDefinitionResponse.StatusCode = (HttpStatusCode)getResponse.ApiCall.HttpStatusCode.Value;
             indexDefinitionResponse.Success = getResponse.ApiCall.Success;
 
             SearchClientLogger.LogTrace($"Completed Index information retrieval operation.");

@@ -6,6 +6,7 @@ namespace ElleLix.Search.Client
     using System.Collections.Generic;
     using System.Dynamic;
     using System.Linq;
+    using Field = Nest.Field;
 
     /// <summary>
     /// The QueryBuilder class contain all method to build a elastic search query search,suggest with all a support functionality.
@@ -45,7 +46,6 @@ namespace ElleLix.Search.Client
                   ))
                 .Aggregations(f => BuildFacetsQuery(f, searchParameters))
                 .Index(indexName)
-                .AllTypes()
                 .Size(searchParameters.Top.Value)
                 .From(searchParameters.Skip.Value);
 

@@ -61,7 +61,7 @@ namespace ElleLix.Search.Client
                     return new ServicePingResponse()
                     {
                         Success = pingResponse.ApiCall.Success,
-                        StatusCode = pingResponse.ApiCall.HttpStatusCode.Value
+                        StatusCode = (HttpStatusCode)pingResponse.ApiCall.HttpStatusCode.Value
                     };
                 }
                 else
