@@ -283,7 +283,7 @@ namespace ElleLix.Search.Client
                 {
                     facetsDescriptor.Terms(
                             field = it.Split(new char[] { ',' })[0],
-                            a => a.Field(field + RawField).Size(int.Parse(!string.IsNullOrWhiteSpace(count = it.Split(new char[] { ',' })[1].Split(new char[] { ':' })[1]) ? count : searchParameters.Top.ToString())).Exclude(exclusionList)
+                            a => a.Field(field + RawField).Size(int.Parse(!string.IsNullOrWhiteSpace(count = it.Split(new char[] { ',' }).ElementAtOrDefault(1)?.Split(new char[] { ':' }).ElementAtOrDefault(1)) ? count : searchParameters.Top.ToString())).Exclude(exclusionList)
                             );
                 });
             }
