@@ -87,13 +87,15 @@ namespace ElleLix.Historian.Diagnostics
             WriteEvent(9, message, identityName);
         }
 
-        [Event(10, Level = EventLevel.Informational, Keywords = Keywords.StartStop)]
+        // The explicit opcode keeps a name ending in "Stop" from being taken for an activity's stop event,
+        // which would make the whole source invalid.
+        [Event(10, Level = EventLevel.Informational, Keywords = Keywords.StartStop, Opcode = EventOpcode.Info)]
         public void StartStop(string message, string identityName)
         {
             WriteEvent(10, message, identityName);
         }
 
-        [Event(11, Level = EventLevel.Verbose, Keywords = Keywords.ThreadStartStop)]
+        [Event(11, Level = EventLevel.Verbose, Keywords = Keywords.ThreadStartStop, Opcode = EventOpcode.Info)]
         public void ThreadStartStop(string message, string identityName)
         {
             WriteEvent(11, message, identityName);
