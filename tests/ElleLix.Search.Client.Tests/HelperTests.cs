@@ -41,22 +41,41 @@ namespace ElleLix.Search.Client.Tests
         [Fact]
         public void SearchServiceAddress_ComesFromTheRegistryOrDefaults()
         {
-            const string keyPath = @"SOFTWARE\ElleLix\Historian\Setup";
+            const string rootPath = @"SOFTWARE\ElleLix";
+            const string valueName = "SearchServiceHost";
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey key = baseKey.CreateSubKey(keyPath))
             {
+                bool created;
+                using (RegistryKey root = baseKey.OpenSubKey(rootPath))
+                {
+                    created = root == null;
+                }
+                RegistryKey key = baseKey.CreateSubKey(rootPath + @"\Historian\Setup");
+                object previous = key.GetValue(valueName);
                 try
                 {
-                    key.DeleteValue("SearchServiceHost", false);
+                    key.DeleteValue(valueName, false);
                     Assert.Equal(new Uri("http://127.0.0.1:32570"), SearchClientHelper.GetSearchServiceBaseUriFromRegistry());
 
-                    key.SetValue("SearchServiceHost", "localhost");
+                    key.SetValue(valueName, "localhost");
                     Assert.Equal(new Uri("http://localhost:32570"), SearchClientHelper.GetSearchServiceBaseUriFromRegistry());
                     Assert.Equal(new Uri("http://localhost:32570"), SearchClientHelper.GetSearchServiceBaseUri());
                 }
                 finally
                 {
-                    key.DeleteValue("SearchServiceHost", false);
+                    if (previous != null)
+                    {
+                        key.SetValue(valueName, previous);
+                    }
+                    else
+                    {
+                        key.DeleteValue(valueName, false);
+                    }
+                    key.Dispose();
+                    if (created)
+                    {
+                        baseKey.DeleteSubKeyTree(rootPath);
+                    }
                 }
             }
         }
