@@ -51,12 +51,7 @@ namespace ElleLix.Search.Client
             SearchClientLogger.LogInformation("Creating new Search Source.");
             ValidateSearchSource(dataSource);
             var response = await SearchClient.Client.CreateAsync(dataSource, c => c.Index(SearchSourcesIndex).Id(dataSource.Name).Refresh(Refresh.True), cancellationToken);
-            var definitionResponse = CreateResponse<SearchSourceDefinitionResponse>(response, $"Failed to create Search Source '{dataSource.Name}'");
-            if (definitionResponse.Success)
-            {
-                definitionResponse.SearchSource = dataSource;
-            }
-            return definitionResponse;
+            return CreateDefinitionResponse(response, dataSource, $"Failed to create Search Source '{dataSource.Name}'");
         }
 
         /// <summary>
@@ -75,12 +70,7 @@ namespace ElleLix.Search.Client
             SearchClientLogger.LogInformation("Creating or updating Search Source.");
             ValidateSearchSource(dataSource);
             var response = await SearchClient.Client.IndexAsync(dataSource, i => i.Index(SearchSourcesIndex).Id(dataSource.Name).Refresh(Refresh.True), cancellationToken);
-            var definitionResponse = CreateResponse<SearchSourceDefinitionResponse>(response, $"Failed to write Search Source '{dataSource.Name}'");
-            if (definitionResponse.Success)
-            {
-                definitionResponse.SearchSource = dataSource;
-            }
-            return definitionResponse;
+            return CreateDefinitionResponse(response, dataSource, $"Failed to write Search Source '{dataSource.Name}'");
         }
 
         public async Task<SearchOperationResponseBase> DeleteAsync(string dataSourceName, CancellationToken cancellationToken)
@@ -96,9 +86,7 @@ namespace ElleLix.Search.Client
             SearchClientLogger.LogTrace("Begin Search Source retrieval operation.");
             ValidateSearchSourceName(dataSourceName);
             var response = await SearchClient.Client.GetAsync<SearchSource>(dataSourceName, g => g.Index(SearchSourcesIndex), cancellationToken);
-            var definitionResponse = CreateResponse<SearchSourceDefinitionResponse>(response, $"Failed to get Search Source '{dataSourceName}'");
-            definitionResponse.SearchSource = response.Source;
-            return definitionResponse;
+            return CreateDefinitionResponse(response, response.Source, $"Failed to get Search Source '{dataSourceName}'");
         }
 
         /// <summary>
@@ -130,6 +118,19 @@ namespace ElleLix.Search.Client
                 SearchClientLogger.LogError("Search Source name is empty.");
                 throw new ArgumentNullException("dataSourceName");
             }
+        }
+
+        /// <summary>
+        /// The source is handed back only where the call succeeded.
+        /// </summary>
+        private static SearchSourceDefinitionResponse CreateDefinitionResponse(IResponse response, SearchSource dataSource, string failure)
+        {
+            var definitionResponse = CreateResponse<SearchSourceDefinitionResponse>(response, failure);
+            if (definitionResponse.Success)
+            {
+                definitionResponse.SearchSource = dataSource;
+            }
+            return definitionResponse;
         }
 
         /// <summary>
