@@ -67,7 +67,18 @@ namespace ElasticsearchStandIn
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Serve(context));
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        Serve(context);
+                    }
+                    catch (Exception)
+                    {
+                        // The client left, or the listener answered the request itself: nobody is
+                        // left to answer, and the server goes on.
+                    }
+                });
             }
         }
 
@@ -98,6 +109,11 @@ namespace ElasticsearchStandIn
             {
                 status = 400;
                 reply = Error(400, "parse_exception", ex.Message);
+            }
+            catch (Exception ex)
+            {
+                status = 500;
+                reply = Error(500, "exception", ex.Message);
             }
 
             HttpListenerResponse response = context.Response;
