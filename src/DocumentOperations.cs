@@ -54,7 +54,7 @@ namespace ElleLix.Search.Client
                 var queryReceived = Encoding.Default.GetString(searchResult.ApiCall.RequestBodyInBytes);
                 SearchClientLogger.LogTrace($"Query post to Elastic Search Service DSL-Query:'{queryReceived}'");
 
-                if (!searchResult.ApiCall.Success)
+                if (!searchResult.IsValid)
                 {
                     SearchClientLogger.LogError($"Search Query '{searchResult.ApiCall.Uri}' is failed with ErrorCode:{searchResult.ApiCall.HttpStatusCode}");
                     // A failed query returns an empty response rather than throwing, so callers

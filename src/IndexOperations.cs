@@ -207,7 +207,7 @@ namespace ElleLix.Search.Client
             DeleteIndexRequest deleteRequest = new DeleteIndexRequest(Indices.Index(indexName));
             var response = SearchClient.Client.Indices.Delete(deleteRequest);
             deleteIndexResponse.StatusCode = (HttpStatusCode)response.ApiCall.HttpStatusCode.Value;
-            deleteIndexResponse.Success = response.ApiCall.Success;
+            deleteIndexResponse.Success = response.IsValid;
             SearchClientLogger.LogInformation($"'{indexName}' Index is deleted successfully.");
             return Task.FromResult(deleteIndexResponse);
         }
@@ -259,7 +259,7 @@ namespace ElleLix.Search.Client
             var getResponse = await SearchClient.Client.Indices.GetAsync(indice, null, default(CancellationToken));
 
 
-            if (getResponse.ApiCall.Success)
+            if (getResponse.IsValid)
             {
                 var properties = getResponse.Indices[indexName].Mappings.Properties.Select(v => v.Value).ToList();
 
@@ -314,7 +314,7 @@ namespace ElleLix.Search.Client
             }
             // Read on failure too. This throws if no HTTP response came back.
             indexDefinitionResponse.StatusCode = (HttpStatusCode)getResponse.ApiCall.HttpStatusCode.Value;
-            indexDefinitionResponse.Success = getResponse.ApiCall.Success;
+            indexDefinitionResponse.Success = getResponse.IsValid;
 
             SearchClientLogger.LogTrace($"Completed Index information retrieval operation.");
 

@@ -119,7 +119,7 @@ namespace ElleLix.Search.Client.Tests
         }
 
         [Fact]
-        public async Task SearchAsync_FindsTextWithFacetsAndHighlights()
+        public async Task SearchAsync_FindsTextWithFacetsAndHighlightsAndNothingInAMissingIndex()
         {
             using (var standIn = new StandIn())
             {
@@ -140,6 +140,10 @@ namespace ElleLix.Search.Client.Tests
                 Assert.Equal(new[] { "Feed <em>pump</em>" }, response.Results[0].Highlights["name"]);
                 FacetResult facet = response.Facets["category"].Single();
                 Assert.Equal(("Pump", 2L), (facet.Value, facet.Count));
+
+                DocumentSearchResponse missing = await Search(standIn.Index("missing"), "pump");
+                Assert.Equal(0, missing.Count);
+                Assert.Empty(missing.Results);
             }
         }
 

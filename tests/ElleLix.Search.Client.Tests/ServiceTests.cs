@@ -130,12 +130,18 @@ namespace ElleLix.Search.Client.Tests
         }
 
         [Fact]
-        public async Task DeleteAsync_MissingIndexGivesNotFound()
+        public async Task DeleteAndGetAsync_MissingIndexFailWithNotFound()
         {
             using (var standIn = new StandIn())
             {
                 IndexOperationResponse response = await standIn.Service.Indexes.DeleteAsync("missing", None);
                 Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                Assert.False(response.Success);
+
+                IndexDefinitionResponse definition = await standIn.Service.Indexes.GetAsync("missing", None);
+                Assert.False(definition.Success);
+                Assert.Equal(HttpStatusCode.NotFound, definition.StatusCode);
+                Assert.Null(definition.Index);
             }
         }
 
