@@ -192,8 +192,7 @@ namespace ElasticsearchStandIn
         {
             if (method == "PUT" || method == "POST")
             {
-                JObject item = Write(name, endpoint == "_create" ? "create" : "index", id, Parse(body), out status);
-                return item;
+                return Write(name, endpoint == "_create" ? "create" : "index", id, Parse(body), out status);
             }
             if (method == "HEAD")
             {
@@ -201,16 +200,13 @@ namespace ElasticsearchStandIn
                 return null;
             }
             index = Existing(name, index);
-            index.Documents.TryGetValue(id, out StoredDocument document);
-            status = document == null ? 404 : 200;
-            JObject reply = new JObject { ["_index"] = name, ["_type"] = "_doc", ["_id"] = id };
             if (method == "DELETE")
             {
-                index.Documents.Remove(id);
-                reply["_version"] = document?.Version + 1 ?? 1;
-                reply["result"] = document == null ? "not_found" : "deleted";
-                return reply;
+                return Delete(name, index, id, out status);
             }
+            index.Documents.TryGetValue(id, out StoredDocument document);
+            status = document == null ? 404 : 200;
+            JObject reply = Item(name, id);
             reply["found"] = document != null;
             if (document != null)
             {
@@ -233,7 +229,7 @@ namespace ElasticsearchStandIn
                 index = indexes[name] = new StoredIndex(name, null, null);
             }
             index.Documents.TryGetValue(id, out StoredDocument existing);
-            JObject item = new JObject { ["_index"] = name, ["_type"] = "_doc", ["_id"] = id };
+            JObject item = Item(name, id);
             if (existing != null && operation == "create")
             {
                 status = 409;
@@ -248,6 +244,29 @@ namespace ElasticsearchStandIn
             item["_seq_no"] = document.Sequence;
             item["_primary_term"] = 1;
             return item;
+        }
+
+        /// <summary>
+        /// Removes one document; a missing one (or a missing index) answers 404 and "not_found".
+        /// </summary>
+        private static JObject Delete(string name, StoredIndex index, string id, out int status)
+        {
+            StoredDocument existing = null;
+            index?.Documents.TryGetValue(id, out existing);
+            index?.Documents.Remove(id);
+            status = existing == null ? 404 : 200;
+            JObject item = Item(name, id);
+            item["_version"] = existing?.Version + 1 ?? 1;
+            item["result"] = existing == null ? "not_found" : "deleted";
+            return item;
+        }
+
+        /// <summary>
+        /// The head of every document reply and bulk item.
+        /// </summary>
+        private static JObject Item(string name, string id)
+        {
+            return new JObject { ["_index"] = name, ["_type"] = "_doc", ["_id"] = id };
         }
 
         private JObject Bulk(string body)
@@ -276,7 +295,8 @@ namespace ElasticsearchStandIn
                         if (existing == null)
                         {
                             status = 404;
-                            item = new JObject { ["_index"] = name, ["_type"] = "_doc", ["_id"] = id, ["error"] = ErrorCause("document_missing_exception", $"[_doc][{id}]: document missing") };
+                            item = Item(name, id);
+                            item["error"] = ErrorCause("document_missing_exception", $"[_doc][{id}]: document missing");
                             break;
                         }
                         JObject merged = (JObject)existing.Source.DeepClone();
@@ -284,9 +304,7 @@ namespace ElasticsearchStandIn
                         item = Write(name, "index", id, merged, out status);
                         break;
                     case "delete":
-                        index?.Documents.Remove(id);
-                        status = existing == null ? 404 : 200;
-                        item = new JObject { ["_index"] = name, ["_type"] = "_doc", ["_id"] = id, ["_version"] = existing?.Version + 1 ?? 1, ["result"] = existing == null ? "not_found" : "deleted" };
+                        item = Delete(name, index, id, out status);
                         break;
                     default:
                         throw new StandInException(400, "illegal_argument_exception", $"Malformed action/metadata line, expected one of [create, delete, index, update] but found [{action.Name}]");
