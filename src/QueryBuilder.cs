@@ -137,10 +137,9 @@ namespace ElleLix.Search.Client
             var filters = new List<Func<QueryContainerDescriptor<ExpandoObject>, QueryContainer>>();
             if (!string.IsNullOrEmpty(searchParameters.Filter))
             {
-                // The whole filter string is split on the literal text "and" with no word boundary
-                // and no case change, so any "and" inside a field name or value also splits the
-                // clause; "AND" in upper case is not a separator.
-                foreach (var filter in searchParameters.Filter.Trim().Split(new[] { "and" }, StringSplitOptions.RemoveEmptyEntries))
+                // Clauses are split on the word "and" between spaces, so an "and" inside a field
+                // name or value does not split the clause; "AND" in upper case is not a separator.
+                foreach (var filter in searchParameters.Filter.Trim().Split(new[] { " and " }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     var filterValue = filter.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (filterValue.Count() >= 3)

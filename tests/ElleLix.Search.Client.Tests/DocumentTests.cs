@@ -176,10 +176,12 @@ namespace ElleLix.Search.Client.Tests
                     Doc("id", "1", "name", "big red pump", "rating", 5),
                     Doc("id", "2", "name", "big blue pump", "rating", 5),
                     Doc("id", "3", "name", "big red pump", "rating", 2),
-                    Doc("id", "4", "name", "red pump", "rating", 9));
+                    Doc("id", "4", "name", "red pump", "rating", 9),
+                    Doc("id", "5", "name", "band saw", "rating", 1));
 
                 Assert.Equal(new[] { "1", "3" }, await Ids(client, null, p => p.Filter = "name eq 'big red pump'"));
                 Assert.Equal(new[] { "1", "4" }, await Ids(client, null, p => p.Filter = "name eq 'red pump' and rating gt 3"));
+                Assert.Equal(new[] { "5" }, await Ids(client, null, p => p.Filter = "name eq 'band saw'"));
             }
         }
 
