@@ -54,12 +54,17 @@ namespace ElleLix.Search.Client
 
             IndexOperationResponse indexResponse = new IndexOperationResponse();
 
-            this.index = index;
+            CreateIndexResponse response;
             // The descriptor callbacks read this.index, so it must be set before CreateIndex runs.
-            // A shared instance that creates two indexes at once can map one index with the
-            // other's fields.
-            var response = SearchClient.Client.Indices.Create(index.Name, PrepareIndex);
-            indexResponse.StatusCode = (HttpStatusCode)response.ApiCall.HttpStatusCode.Value;
+            // The lock keeps a shared instance that creates two indexes at once from mapping one
+            // index with the other's fields.
+            lock (this)
+            {
+                this.index = index;
+                response = SearchClient.Client.Indices.Create(index.Name, PrepareIndex);
+            }
+            // A null status code means no HTTP response arrived, and this is reported as 500.
+            indexResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
             indexResponse.Success = response.ApiCall.Success;
 
             if (indexResponse.StatusCode == HttpStatusCode.OK)
@@ -69,8 +74,8 @@ namespace ElleLix.Search.Client
             else
             {
                 // Any status other than 200, including other success codes, is logged as a
-                // failure. ServerError may be null when no response arrives.
-                SearchClientLogger.LogError($"Failed to create Index '{index.Name}' HttpStatusCode:{indexResponse.StatusCode} Error Description:{response.ServerError.Error.Reason}");
+                // failure. ServerError is null when no response or no error body arrives.
+                SearchClientLogger.LogError($"Failed to create Index '{index.Name}' HttpStatusCode:{indexResponse.StatusCode} Error Description:{response.ServerError?.Error?.Reason}");
             }
 
             return indexResponse;
@@ -105,9 +110,9 @@ namespace ElleLix.Search.Client
             foreach (var field in index.Fields)
             {
                 // Weights are matched to field names without regard to case, and a field with no
-                // weight gets 0. This throws if the index has no scoring profile or the first
-                // profile has no weights.
-                double boost = index.ScoringProfiles.FirstOrDefault().TextWeights.Weights.FirstOrDefault(wt => wt.Key.ToLowerInvariant() == field.Name.ToLowerInvariant()).Value;
+                // weight gets 0, as does every field when the index has no scoring profile or the
+                // first profile has no weights.
+                double boost = index.ScoringProfiles.FirstOrDefault()?.TextWeights?.Weights.FirstOrDefault(wt => wt.Key.ToLowerInvariant() == field.Name.ToLowerInvariant()).Value ?? 0;
                 PropertyName myField = new PropertyName(field.Name);
                 // Facetable is honoured only together with searchable. A facetable field that is
                 // not searchable falls to the last branch.
@@ -206,7 +211,7 @@ namespace ElleLix.Search.Client
             IndexOperationResponse deleteIndexResponse = new IndexOperationResponse();
             DeleteIndexRequest deleteRequest = new DeleteIndexRequest(Indices.Index(indexName));
             var response = SearchClient.Client.Indices.Delete(deleteRequest);
-            deleteIndexResponse.StatusCode = (HttpStatusCode)response.ApiCall.HttpStatusCode.Value;
+            deleteIndexResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
             deleteIndexResponse.Success = response.IsValid;
             SearchClientLogger.LogInformation($"'{indexName}' Index is deleted successfully.");
             return Task.FromResult(deleteIndexResponse);
@@ -269,20 +274,20 @@ namespace ElleLix.Search.Client
                 scoringProfileModel.TextWeights = new TextWeights();
                 foreach (var p in properties)
                 {
-                    // Every property is assumed to be text. A property of any other type comes
-                    // back null here and throws on the next line.
+                    // A property of any other type than text comes back null here, and its field
+                    // keeps only its name and type.
                     TextProperty prop = p as TextProperty;
 
-                    if (null != prop.Boost)
+                    if (null != prop?.Boost)
                     {
                         scoringProfileModel.TextWeights.Weights.Add(prop.Name.Name, prop.Boost.Value);
                     }
-                    var field = new Models.Field() { Name = prop.Name.Name, Type = p.Type };
-                    if (!string.IsNullOrEmpty(prop.Analyzer))
+                    var field = new Models.Field() { Name = p.Name.Name, Type = p.Type };
+                    if (!string.IsNullOrEmpty(prop?.Analyzer))
                     {
                         field.IsSearchable = true;
                     }
-                    if (null != prop.Fields)
+                    if (null != prop?.Fields)
                     {
                         // This test is true whenever any subfield exists, because Select yields a
                         // bool for each key. The raw lookup below does the real check.
@@ -310,10 +315,11 @@ namespace ElleLix.Search.Client
             }
             else
             {
-                SearchClientLogger.LogError($"Error in retrieving index information. Error:{getResponse.ServerError.Error}:");
+                SearchClientLogger.LogError($"Error in retrieving index information. Error:{getResponse.ServerError?.Error}:");
             }
-            // Read on failure too. This throws if no HTTP response came back.
-            indexDefinitionResponse.StatusCode = (HttpStatusCode)getResponse.ApiCall.HttpStatusCode.Value;
+            // Read on failure too. A null status code means no HTTP response arrived, and this is
+            // reported as 500.
+            indexDefinitionResponse.StatusCode = getResponse.ApiCall.HttpStatusCode != null ? (HttpStatusCode)getResponse.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
             indexDefinitionResponse.Success = getResponse.IsValid;
 
             SearchClientLogger.LogTrace($"Completed Index information retrieval operation.");

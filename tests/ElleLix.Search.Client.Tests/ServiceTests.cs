@@ -44,16 +44,24 @@ namespace ElleLix.Search.Client.Tests
         }
 
         [Fact]
-        public void Ping_DownServiceGives500WithDescription()
+        public async Task DownService_PingCreateGetAndDeleteGive500()
         {
-            ServicePingResponse response = new SearchServiceClient(new Uri($"http://127.0.0.1:{StandIn.FreePort()}/")).Ping();
+            var service = new SearchServiceClient(new Uri($"http://127.0.0.1:{StandIn.FreePort()}/"));
+            ServicePingResponse response = service.Ping();
             Assert.False(response.Success);
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.False(string.IsNullOrEmpty(response.ErrorDescription));
+
+            IndexOperationResponse created = await service.Indexes.CreateAsync(Equipment("equipment"), None);
+            Assert.Equal((false, HttpStatusCode.InternalServerError), (created.Success, created.StatusCode));
+            IndexDefinitionResponse definition = await service.Indexes.GetAsync("equipment", None);
+            Assert.Equal((false, HttpStatusCode.InternalServerError), (definition.Success, definition.StatusCode));
+            IndexOperationResponse deleted = await service.Indexes.DeleteAsync("equipment", None);
+            Assert.Equal((false, HttpStatusCode.InternalServerError), (deleted.Success, deleted.StatusCode));
         }
 
         [Fact]
-        public async Task CreateAsync_WritesIcuAnalyzerRawSubfieldsAndBoosts()
+        public async Task CreateAsync_WritesIcuAnalyzerRawSubfieldsAndBoostsAndNeedsNoWeights()
         {
             using (var standIn = new StandIn())
             {
@@ -71,6 +79,13 @@ namespace ElleLix.Search.Client.Tests
                 Assert.Equal("keyword", (string)properties.SelectToken("code.fields.raw.type"));
                 Assert.Null(properties.SelectToken("code.analyzer"));
                 Assert.Null(properties.SelectToken("note.fields"));
+
+                Index unweighted = Equipment("unweighted");
+                unweighted.ScoringProfiles[0].TextWeights = null;
+                Assert.True((await standIn.Service.Indexes.CreateAsync(unweighted, None)).Success);
+                Index unprofiled = Equipment("unprofiled");
+                unprofiled.ScoringProfiles.Clear();
+                Assert.True((await standIn.Service.Indexes.CreateAsync(unprofiled, None)).Success);
             }
         }
 
@@ -90,7 +105,7 @@ namespace ElleLix.Search.Client.Tests
         }
 
         [Fact]
-        public async Task GetAsync_ReadsFieldFlagsAndWeightsBack()
+        public async Task GetAsync_ReadsFieldFlagsWeightsAndOtherTypesBack()
         {
             using (var standIn = new StandIn())
             {
@@ -108,6 +123,10 @@ namespace ElleLix.Search.Client.Tests
                 ScoringProfile profile = response.Index.ScoringProfiles.Single();
                 Assert.Equal("DefaultScoringProfile", profile.Name);
                 Assert.Equal(new Dictionary<string, double> { ["title"] = 3 }, profile.TextWeights.Weights);
+
+                new WebClient().UploadString(new Uri(standIn.BaseUri, "codes"), "PUT", "{\"mappings\":{\"properties\":{\"code\":{\"type\":\"keyword\"}}}}");
+                Field code = (await standIn.Service.Indexes.GetAsync("codes", None)).Index.Fields.Single();
+                Assert.Equal(("code", "keyword", false), (code.Name, code.Type, code.IsSearchable));
             }
         }
 
