@@ -49,9 +49,9 @@ namespace ElleLix.Search.Client
             {
                 SearchDescriptor<ExpandoObject> searchQuery = QueryBuilder.BuildSuggestQuery(searchText, searchParameters, SearchClient.IndexName);
                 searchResult = await SearchClient.Client.SearchAsync<ExpandoObject>(searchQuery);
-                // Logging the body needs the client to keep request bytes; if it does not,
-                // RequestBodyInBytes can be null here.
-                var queryReceived = Encoding.Default.GetString(searchResult.ApiCall.RequestBodyInBytes);
+                // Logging the body needs the client to keep request bytes; if it does not, or no
+                // request was sent, RequestBodyInBytes is null and an empty body is logged.
+                var queryReceived = Encoding.Default.GetString(searchResult.ApiCall.RequestBodyInBytes ?? new byte[0]);
                 SearchClientLogger.LogTrace($"Query post to Elastic Search Service DSL-Query:'{queryReceived}'");
 
                 if (!searchResult.IsValid)
@@ -161,8 +161,8 @@ namespace ElleLix.Search.Client
 
                     case IndexActionType.Upload:
                         {
-                            // Upload is rejected with Conflict when the id already exists, but
-                            // unlike Merge and the missing-id case this leaves Success true.
+                            // Upload is rejected with Conflict when the id already exists, and
+                            // like Merge and the missing-id case this sets Success false.
                             if (IsDocumentExists(action.Document["id"].ToString()))
                             {
                                 SearchClientLogger.LogTrace($"Upload failed. Document already exists. DocumentID: {action.Document["id"].ToString()}");
@@ -172,6 +172,7 @@ namespace ElleLix.Search.Client
                                         false,
                                         "Document already exists.",
                                         HttpStatusCode.Conflict));
+                                documentIndexResponse.Success = false;
 
                                 continue;
                             }
@@ -183,12 +184,14 @@ namespace ElleLix.Search.Client
                             break;
                         }
 
-                    // DeleteAll ends the batch right away; actions queued earlier in the bulk
-                    // request are never sent and later actions are not processed.
+                    // DeleteAll first sends the actions queued before it, so they are not lost and
+                    // it sees them; later actions go on into a new bulk request.
                     case IndexActionType.DeleteAll:
+                        await BulkIndexAsync(documentIndexResponse, bulkRequest);
+                        bulkRequest.Operations.Clear();
                         await DeleteAll(documentIndexResponse, action);
 
-                        return documentIndexResponse;
+                        break;
                 }
             }
 
@@ -319,7 +322,7 @@ namespace ElleLix.Search.Client
                        new SearchDescriptor<ExpandoObject>().Query(
                            q => q.Bool(
                                b => b.Filter(
-                                   f => f.QueryString(qs => qs.Query(documentType).Fields(field => field.Field("type.raw"))))))
+                                   f => f.Term(t => t.Field("type.raw").Value(documentType)))))
                            .StoredFields(t => t.Fields("id"))
                            .Index(SearchClient.IndexName)
                            .Size(MaxDocumentsToDelete);
@@ -327,6 +330,7 @@ namespace ElleLix.Search.Client
                 var searchResult = await SearchClient.Client.SearchAsync<ExpandoObject>(searchRequest);
 
                 List<string> ids = searchResult.Hits.Select(hit => hit.Id).ToList();
+                isDeleteAllOperationSucceeded = searchResult.IsValid;
                 if (ids.Count == 0)
                 {
                     break;
@@ -362,7 +366,7 @@ namespace ElleLix.Search.Client
         private bool IsDocumentExists(string documentId)
         {
             SearchDescriptor<ExpandoObject> searchQuery =
-                   new SearchDescriptor<ExpandoObject>().Query(iq => iq.QueryString(qs => qs.Query(documentId).Fields(field => field.Field("id"))))
+                   new SearchDescriptor<ExpandoObject>().Query(iq => iq.Ids(i => i.Values(documentId)))
                        .StoredFields(t => t.Fields("id"))
                        .Index(SearchClient.IndexName);
             var count = SearchClient.Client.Search<ExpandoObject>(searchQuery).Hits.Count();
@@ -429,12 +433,12 @@ namespace ElleLix.Search.Client
             if (bulkRequest.Operations.Count > 0)
             {
                 response = await SearchClient.Client.BulkAsync(bulkRequest);
-                // HttpStatusCode.Value throws if no HTTP status was received.
-                documentIndexResponse.StatusCode = (HttpStatusCode)response.ApiCall.HttpStatusCode.Value;
+                // A null status code means no HTTP response arrived, and this is reported as 500.
+                documentIndexResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
                 // Failures recorded earlier must not be overwritten by a bulk call that succeeded.
                 if (documentIndexResponse.Success)
                 {
-                    documentIndexResponse.Success = !response.Errors;
+                    documentIndexResponse.Success = response.IsValid;
                 }
 
                 foreach (BulkResponseItemBase item in response.Items)
@@ -461,12 +465,14 @@ namespace ElleLix.Search.Client
                     SearchClientLogger.LogError($"Failed to delete all the documents of type: {documentTypeToDelete}");
                     documentIndexResponse.Results.Add(
                         new IndexResult(documentId, false, $"Failed to delete all the documents of type: {documentTypeToDelete}", HttpStatusCode.InternalServerError));
+                    documentIndexResponse.Success = false;
                 }
             }
             else
             {
                 SearchClientLogger.LogError("Failed to delete all documents. Type parameter is missing");
                 documentIndexResponse.Results.Add(new IndexResult(documentId, false, "Type parameter is missing", HttpStatusCode.InternalServerError));
+                documentIndexResponse.Success = false;
             }
         }
 

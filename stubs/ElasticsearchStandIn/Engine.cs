@@ -69,7 +69,7 @@ namespace ElasticsearchStandIn
         public List<JObject> Run(StoredIndex index)
         {
             var ranked = index.Documents
-                .Select(d => new { Id = d.Key, Document = d.Value, Score = Score(query, d.Value.Source) })
+                .Select(d => new { Id = d.Key, Document = d.Value, Score = Score(query, d.Key, d.Value.Source) })
                 .Where(m => m.Score != null)
                 .OrderByDescending(m => m.Score).ThenBy(m => m.Document.Sequence)
                 .ToList();
@@ -142,7 +142,7 @@ namespace ElasticsearchStandIn
         /// The score of a matching document, or null where it does not match. A missing query
         /// matches every document.
         /// </summary>
-        private static double? Score(JObject query, JObject source)
+        private static double? Score(JObject query, string id, JObject source)
         {
             if (query == null || !query.HasValues)
             {
@@ -155,9 +155,14 @@ namespace ElasticsearchStandIn
                 case "match_all":
                     return 1;
                 case "bool":
-                    return ScoreBool(value, source);
+                    return ScoreBool(value, id, source);
                 case "query_string":
                     return ScoreQueryString(value, source);
+                case "ids":
+                    return value["values"].Any(v => (string)v == id) ? 1 : (double?)null;
+                case "term":
+                    JProperty term = value.Properties().First();
+                    return Values(source, term.Name).Contains((string)term.Value["value"]) ? 1 : (double?)null;
                 case "exists":
                     return Values(source, (string)value["field"]).Any() ? 1 : (double?)null;
                 case "range":
@@ -172,23 +177,23 @@ namespace ElasticsearchStandIn
         /// Every must and filter clause has to match; should clauses add to the score, and at least
         /// one has to match where there is no must or filter clause.
         /// </summary>
-        private static double? ScoreBool(JObject clauses, JObject source)
+        private static double? ScoreBool(JObject clauses, string id, JObject source)
         {
             double score = 0;
             foreach (JObject must in Clauses(clauses["must"]))
             {
-                double? mustScore = Score(must, source);
+                double? mustScore = Score(must, id, source);
                 if (mustScore == null)
                 {
                     return null;
                 }
                 score += mustScore.Value;
             }
-            if (Clauses(clauses["filter"]).Any(filter => Score(filter, source) == null))
+            if (Clauses(clauses["filter"]).Any(filter => Score(filter, id, source) == null))
             {
                 return null;
             }
-            var should = Clauses(clauses["should"]).Select(q => Score(q, source)).Where(s => s != null).ToList();
+            var should = Clauses(clauses["should"]).Select(q => Score(q, id, source)).Where(s => s != null).ToList();
             bool required = !Clauses(clauses["must"]).Any() && !Clauses(clauses["filter"]).Any() && Clauses(clauses["should"]).Any();
             if (required && should.Count == 0)
             {

@@ -71,6 +71,7 @@ namespace ElleLix.Search.Client.Tests
                 Assert.Equal(new[] { false, false, false, true }, response.Results.Select(r => r.Succeeded));
                 Assert.Equal(new[] { "9", "1", "2" }, response.Results.Skip(1).Select(r => r.Key));
                 Assert.Equal("pump", (await Search(client, null)).Results.Single(r => (string)r.Document["id"] == "1").Document["name"]);
+                Assert.False((await client.Documents.IndexAsync(Batch(IndexActionType.Upload, Doc("id", "1", "name", "again")), None)).Success);
             }
         }
 
@@ -90,7 +91,7 @@ namespace ElleLix.Search.Client.Tests
         }
 
         [Fact]
-        public async Task IndexAsync_DeleteAllRemovesItsTypeOnlyAndNeedsAType()
+        public async Task IndexAsync_DeleteAllRemovesItsWholeTypeOnlyInBatchOrderAndNeedsAType()
         {
             using (var standIn = new StandIn())
             {
@@ -99,23 +100,38 @@ namespace ElleLix.Search.Client.Tests
 
                 DocumentIndexResponse untyped = await client.Documents.IndexAsync(Batch(IndexActionType.DeleteAll, Doc()), None);
                 IndexResult failed = untyped.Results.Single();
-                Assert.Equal(("_deleteall", false), (failed.Key, failed.Succeeded));
+                Assert.Equal(("_deleteall", false, false), (failed.Key, failed.Succeeded, untyped.Success));
 
-                DocumentIndexResponse deleted = await client.Documents.IndexAsync(Batch(IndexActionType.DeleteAll, Doc("type", "tag")), None);
-                IndexResult result = deleted.Results.Single();
-                Assert.Equal(("_deleteall", true, HttpStatusCode.OK), (result.Key, result.Succeeded, result.StatusCode));
-                Assert.Equal(new[] { "3" }, await Ids(client));
+                var batch = new IndexBatch
+                {
+                    Actions = new[]
+                    {
+                        new IndexAction { ActionType = IndexActionType.Upload, Document = Doc("id", "4", "type", "alarm tag") },
+                        new IndexAction { ActionType = IndexActionType.DeleteAll, Document = Doc("type", "alarm tag") },
+                        new IndexAction { ActionType = IndexActionType.Upload, Document = Doc("id", "5", "type", "alarm tag") },
+                    }
+                };
+                DocumentIndexResponse deleted = await client.Documents.IndexAsync(batch, None);
+                Assert.True(deleted.Success);
+                Assert.Equal(new[] { "4", "_deleteall", "5" }, deleted.Results.Select(r => r.Key));
+                Assert.All(deleted.Results, r => Assert.Equal(HttpStatusCode.OK, r.StatusCode));
+                Assert.Equal(new[] { "1", "2", "5" }, await Ids(client));
             }
         }
 
         [Fact]
-        public async Task IndexAsync_EmptyBatchSendsNothing()
+        public async Task IndexAndSearchAsync_EmptyBatchSendsNothingAndADownServiceFails()
         {
             var client = new SearchIndexClient(new Uri($"http://127.0.0.1:{FreePort()}/"), "equipment");
             DocumentIndexResponse response = await client.Documents.IndexAsync(new IndexBatch { Actions = new IndexAction[0] }, None);
             Assert.True(response.Success);
             Assert.Empty(response.Results);
             await Assert.ThrowsAsync<ArgumentNullException>(() => client.Documents.IndexAsync(new IndexBatch(), None));
+
+            DocumentIndexResponse down = await client.Documents.IndexAsync(Batch(IndexActionType.Upload, Doc("id", "1")), None);
+            Assert.Equal((false, HttpStatusCode.InternalServerError), (down.Success, down.StatusCode));
+            Assert.False((await client.Documents.IndexAsync(Batch(IndexActionType.DeleteAll, Doc("type", "tag")), None)).Success);
+            Assert.Equal(0, (await Search(client, "pump")).Count);
         }
 
         [Fact]
