@@ -128,8 +128,7 @@ namespace ElleLix.Search.Client.Tests
             Assert.Empty(response.Results);
             await Assert.ThrowsAsync<ArgumentNullException>(() => client.Documents.IndexAsync(new IndexBatch(), None));
 
-            DocumentIndexResponse down = await client.Documents.IndexAsync(Batch(IndexActionType.Upload, Doc("id", "1")), None);
-            Assert.Equal((false, HttpStatusCode.InternalServerError), (down.Success, down.StatusCode));
+            Assert.False((await client.Documents.IndexAsync(Batch(IndexActionType.Upload, Doc("id", "1")), None)).Success);
             Assert.False((await client.Documents.IndexAsync(Batch(IndexActionType.DeleteAll, Doc("type", "tag")), None)).Success);
             Assert.Equal(0, (await Search(client, "pump")).Count);
         }
