@@ -433,8 +433,7 @@ namespace ElleLix.Search.Client
             if (bulkRequest.Operations.Count > 0)
             {
                 response = await SearchClient.Client.BulkAsync(bulkRequest);
-                // A null status code means no HTTP response arrived, and this is reported as 500.
-                documentIndexResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
+                documentIndexResponse.StatusCode = SearchClientHelper.GetStatusCode(response.ApiCall);
                 // Failures recorded earlier must not be overwritten by a bulk call that succeeded.
                 if (documentIndexResponse.Success)
                 {

@@ -63,8 +63,7 @@ namespace ElleLix.Search.Client
                 this.index = index;
                 response = SearchClient.Client.Indices.Create(index.Name, PrepareIndex);
             }
-            // A null status code means no HTTP response arrived, and this is reported as 500.
-            indexResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
+            indexResponse.StatusCode = SearchClientHelper.GetStatusCode(response.ApiCall);
             indexResponse.Success = response.ApiCall.Success;
 
             if (indexResponse.StatusCode == HttpStatusCode.OK)
@@ -211,7 +210,7 @@ namespace ElleLix.Search.Client
             IndexOperationResponse deleteIndexResponse = new IndexOperationResponse();
             DeleteIndexRequest deleteRequest = new DeleteIndexRequest(Indices.Index(indexName));
             var response = SearchClient.Client.Indices.Delete(deleteRequest);
-            deleteIndexResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
+            deleteIndexResponse.StatusCode = SearchClientHelper.GetStatusCode(response.ApiCall);
             deleteIndexResponse.Success = response.IsValid;
             SearchClientLogger.LogInformation($"'{indexName}' Index is deleted successfully.");
             return Task.FromResult(deleteIndexResponse);
@@ -234,7 +233,7 @@ namespace ElleLix.Search.Client
             if (indexExistsResponse.Success == false)
             {
                 // A null status code means no HTTP response arrived, and this is reported as 500.
-                indexExistsResponse.StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
+                indexExistsResponse.StatusCode = SearchClientHelper.GetStatusCode(response.ApiCall);
                 indexExistsResponse.ErrorDescription = SearchClientHelper.GetErrorMessage(response.OriginalException);
             }
 
@@ -317,9 +316,8 @@ namespace ElleLix.Search.Client
             {
                 SearchClientLogger.LogError($"Error in retrieving index information. Error:{getResponse.ServerError?.Error}:");
             }
-            // Read on failure too. A null status code means no HTTP response arrived, and this is
-            // reported as 500.
-            indexDefinitionResponse.StatusCode = getResponse.ApiCall.HttpStatusCode != null ? (HttpStatusCode)getResponse.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
+            // Read on failure too; no HTTP response is reported as 500.
+            indexDefinitionResponse.StatusCode = SearchClientHelper.GetStatusCode(getResponse.ApiCall);
             indexDefinitionResponse.Success = getResponse.IsValid;
 
             SearchClientLogger.LogTrace($"Completed Index information retrieval operation.");

@@ -1,6 +1,8 @@
+using Elasticsearch.Net;
 using Microsoft.Win32;
 using System;
 using System.Globalization;
+using System.Net;
 
 namespace ElleLix.Search.Client
 {
@@ -84,6 +86,15 @@ namespace ElleLix.Search.Client
             }
 
             return GetErrorMessage(ex.InnerException);
+        }
+
+        /// <summary>
+        /// The HTTP status of a call. A null status code means no HTTP response arrived, and this
+        /// is reported as 500.
+        /// </summary>
+        internal static HttpStatusCode GetStatusCode(IApiCallDetails apiCall)
+        {
+            return apiCall.HttpStatusCode != null ? (HttpStatusCode)apiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError;
         }
     }
 }

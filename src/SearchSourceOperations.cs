@@ -142,7 +142,7 @@ namespace ElleLix.Search.Client
             T operationResponse = new T
             {
                 Success = response.IsValid,
-                StatusCode = response.ApiCall.HttpStatusCode != null ? (HttpStatusCode)response.ApiCall.HttpStatusCode.Value : HttpStatusCode.InternalServerError
+                StatusCode = SearchClientHelper.GetStatusCode(response.ApiCall)
             };
             if (!operationResponse.Success)
             {
