@@ -138,8 +138,8 @@ namespace ElleLix.Search.Client
                     case IndexActionType.Merge:
                         {
                             // Check that the document exists before updating it
-                            Document existingDocumen = GetDocumentById(action.Document["id"].ToString());
-                            if (existingDocumen == null)
+                            Document existingDocument = GetDocumentById(action.Document["id"].ToString());
+                            if (existingDocument == null)
                             {
                                 SearchClientLogger.LogTrace($"Document doesn't exist to update. DocumentID: {action.Document["id"].ToString()}");
                                 documentIndexResponse.Results.Add(
@@ -152,7 +152,7 @@ namespace ElleLix.Search.Client
                                 continue;
                             }
 
-                            bulkRequest.Operations.Add(new BulkUpdateOperation<Document, Document>(existingDocumen, action.Document)
+                            bulkRequest.Operations.Add(new BulkUpdateOperation<Document, Document>(existingDocument, action.Document)
                             {
                                 Id = action.Document["id"].ToString()
                             });
@@ -381,8 +381,8 @@ namespace ElleLix.Search.Client
         {
             Document documentDetails = null;
             GetRequest getRequest = new GetRequest(SearchClient.IndexName, documentId);
-            var getReponse = SearchClient.Client.Get<ExpandoObject>(getRequest);
-            var sourceResult = getReponse.Source;
+            var getResponse = SearchClient.Client.Get<ExpandoObject>(getRequest);
+            var sourceResult = getResponse.Source;
 
             if (sourceResult == null)
             {
