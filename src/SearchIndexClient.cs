@@ -2,6 +2,7 @@ using ElleLix.Search.Client.Logging;
 using ElleLix.Search.Client.Models;
 using Nest;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace ElleLix.Search.Client
@@ -23,7 +24,7 @@ namespace ElleLix.Search.Client
         /// </summary>
         public static string[] SubstringAnalyzer(string originalValue)
         {
-            System.Collections.Generic.List<string> values = new System.Collections.Generic.List<string>();
+            List<string> values = new List<string>();
             for (int index = 1; index < originalValue.Length; index++)
             {
                 if (!originalValue.Substring(index).StartsWith(" "))
