@@ -11,7 +11,7 @@ using static ElleLix.Search.Client.Tests.StandIn;
 namespace ElleLix.Search.Client.Tests
 {
     /// <summary>
-    /// J7 to J9: indexing, search and analysis through SearchIndexClient.Documents.
+    /// Indexing, search and analysis through SearchIndexClient.Documents.
     /// </summary>
     public class DocumentTests
     {

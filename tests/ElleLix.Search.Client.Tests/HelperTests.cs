@@ -9,7 +9,7 @@ using Xunit;
 namespace ElleLix.Search.Client.Tests
 {
     /// <summary>
-    /// J10 to J13: queue messages, the service address, SubstringAnalyzer and LazyList.
+    /// Queue messages, the service address, SubstringAnalyzer and LazyList.
     /// </summary>
     public class HelperTests
     {

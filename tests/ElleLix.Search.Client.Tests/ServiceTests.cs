@@ -11,7 +11,7 @@ using Xunit;
 namespace ElleLix.Search.Client.Tests
 {
     /// <summary>
-    /// J1 to J6: ping, index management and search sources through SearchServiceClient.
+    /// Ping, index management and search sources through SearchServiceClient.
     /// </summary>
     public class ServiceTests
     {
